@@ -1,0 +1,6 @@
+namespace miniCPF
+{
+    class oldStuff
+    {
+    }
+}
