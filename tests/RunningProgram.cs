@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -17,16 +18,19 @@ namespace miniCPF.Tests
     {
     }
 
-    public class RunningProgram : IDisposable
+    public class RunningProgram
     {
-        public readonly string Folder = Directory.CreateTempSubdirectory("miniCPF").FullName;
-        private readonly Process ports;
+        public readonly string Folder = Path.Combine(AppContext.BaseDirectory, "run");
         private readonly Dictionary<string, SerialPort> devs = new Dictionary<string, SerialPort>();
         private readonly StringWriter output = new Output();
+        private bool synched;
 
+        // The ports end with this process, as the program does: it has no stop
         public RunningProgram()
         {
-            ports = Process.Start(new ProcessStartInfo("bash", Path.Combine(AppContext.BaseDirectory, "ports.sh")) { WorkingDirectory = Folder });
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+            Directory.CreateDirectory(Folder);
+            Process.Start(new ProcessStartInfo("bash", Path.Combine(AppContext.BaseDirectory, "ports.sh")) { WorkingDirectory = Folder });
             foreach (string port in new[] { "COM2", "COM3", "com4" })
             {
                 Until(() => File.Exists(Path.Combine(Folder, port)) && File.Exists(Path.Combine(Folder, port + ".dev")), 10);
@@ -52,17 +56,39 @@ namespace miniCPF.Tests
                 return reader.ReadToEnd();
         }
 
+        public void Send(string port, string line)
+        {
+            devs[port].Write(line);
+        }
+
+        // Feeds the GPS, once its port is open, the RMC sentence that synchs the time
+        public void SynchTime()
+        {
+            lock (this)
+            {
+                if (synched) return;
+                Assert.True(Until(() => Printed.Contains("\tWaitingForTimeSynch "), 10), Printed);
+                Send("COM3", "$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,111226,003.1,W*6A\r\n");
+                synched = Until(() => Printed.Contains("After synchTime RTC.Now"), 10);
+                Assert.True(synched, Printed);
+            }
+        }
+
+        // Runs the action while the mission loop waits on its queue lock, so that no buffer is shared
+        public void Quiet(Action action)
+        {
+            lock (typeof(Program).GetField("programLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+            {
+                Thread.Sleep(50);
+                action();
+            }
+        }
+
         public static bool Until(Func<bool> done, int seconds)
         {
             for (DateTime end = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(100))
                 if (DateTime.Now > end) return false;
             return true;
-        }
-
-        public void Dispose()
-        {
-            ports.Kill(true);
-            Directory.Delete(Folder, true);
         }
 
         private class Output : StringWriter

@@ -140,6 +140,8 @@ namespace miniCPF
                 logFile.Write(writeArray, 0, Array.IndexOf(writeArray, (byte)0x00));
             else
                 logFile.Write(writeArray, 0, writeArray.Length);
+            logFile.WriteByte(0x0A);
+            logFile.Flush();
 
 
 
@@ -175,6 +177,8 @@ namespace miniCPF
         // Convenience
         public static byte[] getNewLogArrayHeader(byte[] comment)
         {
+            Array.Clear(tempQueueArray, 0, tempQueueArray.Length);
+            Array.Copy(comment, tempQueueArray, comment.Length);
             return tempQueueArray;
         }
         #endregion

@@ -128,7 +128,6 @@ namespace miniCPF
                     case CPFStates.WaitingForTimeSynch:
                         lock (programLock)
                         { MessageQueue.Enqueue(Logger.getNewLogArrayHeader(noCommentBytes)); }
-                        timeSynched = true;
                         if (timeSynched)
                         {
                             CPFStateTimer.Change(configFile.surfaceOpsTimeout, 1000);
@@ -158,7 +157,7 @@ namespace miniCPF
                     case CPFStates.StartAutoballast:
                         lock (programLock)
                         { MessageQueue.Enqueue(Logger.getNewLogArrayHeader(noCommentBytes)); }
-                        CPFState = CPFStates.StartAutoballast;
+                        CPFState = CPFStates.Autoballast;
                         break;
 
                     case CPFStates.Autoballast:
@@ -281,12 +280,12 @@ namespace miniCPF
                 else
                 {
                     Array.Clear(loggerMessage, 0, loggerMessage.Length);
-                    Array.Copy(dequeueMessage, loggerMessage, Array.IndexOf(dequeueMessage, (byte)0x00));
+                    Array.Copy(dequeueMessage, loggerMessage, dequeueMessage.Length);
                 }
 
                 sb.Clear();
-                sb.Append(Encoding.UTF8.GetChars(dequeueMessage));
-                Debug.Print(sb.ToString());
+                sb.Append(Encoding.UTF8.GetChars(loggerMessage));
+                Logger.write(Logger.ColumnNums.comment, sb.ToString().TrimEnd('\0').Replace('\0', '\t'));
 
 
             } while (MessageQueue.Count > 0);
