@@ -48,7 +48,7 @@ namespace miniCPF.Tests
             string[][] rows = null;
             Assert.True(RunningProgram.Until(() =>
             {
-                rows = program.Log().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(r => r.Split('\t')).ToArray();
+                rows = program.Rows();
                 return States(rows).Count >= expected.Length;
             }, 30), program.Log());
             Assert.Equal(expected, States(rows));

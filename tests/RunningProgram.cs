@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -24,6 +25,7 @@ namespace miniCPF.Tests
         private readonly Dictionary<string, SerialPort> devs = new Dictionary<string, SerialPort>();
         private readonly StringWriter output = new Output();
         private bool synched;
+        public bool SynchedBeforeRmc;
 
         // The ports end with this process, as the program does: it has no stop
         public RunningProgram()
@@ -48,6 +50,11 @@ namespace miniCPF.Tests
         }
 
         // The mission log file: SD\<date and time> in the program's folder
+        public string[][] Rows()
+        {
+            return Log().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(row => row.Split('\t')).ToArray();
+        }
+
         public string Log()
         {
             string[] files = Directory.GetFiles(Folder, "SD\\*");
@@ -61,13 +68,16 @@ namespace miniCPF.Tests
             devs[port].Write(line);
         }
 
-        // Feeds the GPS, once its port is open, the RMC sentence that synchs the time
+        // Feeds the GPS, once its port is open, a GGA sentence, then the RMC sentence that synchs the time
         public void SynchTime()
         {
             lock (this)
             {
                 if (synched) return;
                 Assert.True(Until(() => Printed.Contains("\tWaitingForTimeSynch "), 10), Printed);
+                Send("COM3", "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47\r\n");
+                Thread.Sleep(1000);
+                SynchedBeforeRmc = Program.timeSynched;
                 Send("COM3", "$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,111226,003.1,W*6A\r\n");
                 synched = Until(() => Printed.Contains("After synchTime RTC.Now"), 10);
                 Assert.True(synched, Printed);

@@ -85,6 +85,7 @@ namespace miniCPF
 
                             sb.Clear();
                             sb.Append(Encoding.UTF8.GetChars(ADuCPortInByteArray));
+                            Debug.Print(sb.ToString());
 
                             parseADuC(ADuCPortInByteArray);
                         }

@@ -182,7 +182,10 @@ namespace miniCPF
                 }
             }
 
-            buildRMCLogMessage();
+            lock (uBloxLock)
+            {
+                Program.MessageQueue.Enqueue(buildRMCLogMessage());
+            }
         }
 
         static byte[] buildRMCLogMessage()

@@ -61,29 +61,29 @@ namespace miniCPF
                     DR.Write(true);
                     SPM.Write(false);
                     timerState = 1;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                 break;
                 case 1:
                     DR.Write(false);
                     timerState = 2;
-                    SBE41Timer.Change(0, 150);
+                    SBE41Timer.Change(150, 0);
                 break;
                 case 2:
                     serialTX.Write(false);
                     timerState = 3;
-                    SBE41Timer.Change(0, 150);
+                    SBE41Timer.Change(150, 0);
                 break;
                 case 3:
                     SPM.Write(true);
                     serialTX.Write(true);
                     timerState = 4;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                 break;
                 case 4:
                     serialTX.Dispose();
                     SBE41Port.Open();
                     timerState = 0;
-                    SBE41Timer.Change(0, 1600);
+                    SBE41Timer.Change(1600, 0);
                 break;
             }
         }
@@ -126,7 +126,6 @@ namespace miniCPF
                             Program.MessageQueue.Enqueue(message);
                         }
 
-                        Array.Clear(portReadBytes, 0, portReadBytes.Length);
                         Array.Clear(portInByteArray, 0, portInByteArray.Length);
                         portInByteArrayIndex = -1;
                     } else {
@@ -162,6 +161,8 @@ namespace miniCPF
             fieldSign = 1;
             decimalPtIndex = -1;
             inArrayLength = Array.IndexOf(inArray, (byte)0);
+            pressureByteArrayIndex = 0;
+            Array.Clear(pressureByteArray, 0, pressureByteArray.Length);
 
             for (parserI = 0; parserI < inArrayLength; parserI++)
             {
@@ -196,7 +197,10 @@ namespace miniCPF
                         break;
                     } else {
                         // Build pressure array for logging 
-                        pressureByteArray[pressureByteArrayIndex] = inArray[parserI];
+                        if (pressureByteArrayIndex < pressureByteArray.Length - 1)
+                        {
+                            pressureByteArray[pressureByteArrayIndex++] = inArray[parserI];
+                        }
 
                         // Now copy only the numeric digits, decimal points, and negative signs to our parser buffer
                         if (inArray[parserI] == decimalPt)
@@ -235,6 +239,7 @@ namespace miniCPF
                     Array.Copy(pressureByteArray, 0, loggerMessage, loggerMessageIndex, Array.IndexOf(pressureByteArray, (byte)0) + 1);
                     loggerMessageIndex += Array.IndexOf(pressureByteArray, (byte)0);
                 }
+                tokenCounter++;
             }
 
             return loggerMessage;
