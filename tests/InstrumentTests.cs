@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using GHI.Premium.Hardware;
 using Xunit;
 
@@ -72,8 +73,11 @@ namespace miniCPF.Tests
             program.Quiet(() =>
             {
                 Assert.Equal("1234.56", Sbe41Pressure("SBE41     1234.56\r"));
+                Assert.Equal(1234.56, SBE41.pressure, 6);
                 Assert.Equal("-3.25", Sbe41Pressure("SBE41 -3.25\r"));
+                Assert.Equal(-3.25, SBE41.pressure, 6);
                 Assert.Equal("12.5", Sbe41Pressure("SBE41 12.5, 21.3\r"));
+                Assert.Equal(12.5, SBE41.pressure, 6);
             });
         }
 
@@ -100,6 +104,34 @@ namespace miniCPF.Tests
             Assert.Equal(-2.5, BellowsPosition(), 6);
             Assert.True(ParseADuC("$ 0.5 28.0 1.0 2.0 3.0 4.0 5.0 6.0 7.0 8.0 9.0 10.0 11.0 12.0 13.0\r\n"));
             Assert.Equal(0.5, BellowsPosition(), 6);
+        }
+
+        [Fact]
+        public void ElmoInitStopsTheMotorAndSendJVRunsIt()
+        {
+            Assert.Equal("ST;", program.InitElmo());
+            Elmo.sendJV(-1234.5);
+            Assert.Equal("MO=1;JV=-1234.5;BG;", program.Receive("COM2", "BG;"));
+        }
+
+        private double PIDJogVelocity(string sbe41Line)
+        {
+            program.Quiet(() => Sbe41Pressure(sbe41Line));
+            BuoyancyControl.PIDPlatformVelocity(0.1);
+            string sent = program.Receive("COM2", "BG;");
+            Match jogVelocity = Regex.Match(sent, "^MO=1;JV=(.+);BG;$");
+            Assert.True(jogVelocity.Success, sent);
+            return double.Parse(jogVelocity.Groups[1].Value);
+        }
+
+        [Fact]
+        public void BuoyancyControlSendsTheVelocityFromThePressureChange()
+        {
+            program.InitElmo();
+            // 0.05 dbar in the 0.5 s step from 0: the set point, then no change, then a fast descent
+            Assert.Equal(30769.2, PIDJogVelocity("SBE41 0.05\r"), 1);
+            Assert.Equal(31953.0, PIDJogVelocity("SBE41 0.05\r"), 1);
+            Assert.Equal(-100000, PIDJogVelocity("SBE41 100.0\r"));
         }
     }
 }

@@ -25,6 +25,7 @@ namespace miniCPF.Tests
         private readonly Dictionary<string, SerialPort> devs = new Dictionary<string, SerialPort>();
         private readonly StringWriter output = new Output();
         private bool synched;
+        private string elmoInitSent;
         public bool SynchedBeforeRmc;
 
         // The ports end with this process, as the program does: it has no stop
@@ -66,6 +67,28 @@ namespace miniCPF.Tests
         public void Send(string port, string line)
         {
             devs[port].Write(line);
+        }
+
+        // What the program sent on the port until it sent the expected text, or for 3 s
+        public string Receive(string port, string expected)
+        {
+            string received = "";
+            Until(() => (received += devs[port].ReadExisting()).Contains(expected), 3);
+            return received;
+        }
+
+        // Elmo.init opens its port once per process: what it sent then
+        public string InitElmo()
+        {
+            lock (this)
+            {
+                if (elmoInitSent == null)
+                {
+                    Elmo.init();
+                    elmoInitSent = Receive("COM2", "ST;");
+                }
+                return elmoInitSent;
+            }
         }
 
         // Feeds the GPS, once its port is open, a GGA sentence, then the RMC sentence that synchs the time

@@ -42,8 +42,10 @@ namespace miniCPF
             // Obtain time
             double instVelocity = 0;
             DateTime nowTime = DateTime.Now;
+            pressureDBar = SBE41.pressure;
             //units of dPressure/dHeight = 10 dBar / 9.8 m
             instVelocity = (pressureDBar - lastPressure) / .5;
+            lastPressure = pressureDBar;
             // vel rate of data collection 0.5
             Vel.y2 = Vel.p1 * Vel.y2 + Vel.p2 * (instVelocity - Vel.y1);
             Vel.y1 = Vel.y1 + Vel.y2;

@@ -54,6 +54,7 @@ namespace miniCPF
 
         public static int stopBEMotor()
         {
+            ElmoPort.Write(ElmoStop, 0, ElmoStop.Length);
             return 0;
         }
 

@@ -15,7 +15,7 @@ namespace miniCPF
         static OutputPort SPM = new OutputPort((Cpu.Pin)46, true);
         static OutputPort serialTX;
 
-        static double pressure = double.NaN;
+        public static double pressure = double.NaN;
         static byte[] pressureByteArray = new byte[8];
         static int pressureByteArrayIndex = 0;
 
