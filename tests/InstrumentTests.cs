@@ -31,12 +31,13 @@ namespace miniCPF.Tests
             Assert.False(program.SynchedBeforeRmc);
             Assert.InRange(RealTimeClock.GetTime(), new DateTime(2026, 12, 11, 12, 35, 19), new DateTime(2026, 12, 11, 12, 37, 19));
             Assert.True(RunningProgram.Until(() => program.Log().Contains("RMC message for Time Synch"), 5), program.Log());
-            string[] comments = program.Rows().Select(row => row[3]).ToArray();
+            string[][] rows = program.Rows();
+            string[] comments = rows.Select(row => row[3]).ToArray();
             Assert.Contains(comments, c => c.StartsWith("Before synchTime DateTime.Now = "));
             Assert.Contains(comments, c => c.StartsWith("Before synchTime RTC.Now = "));
             Assert.Contains(comments, c => c.StartsWith("After synchTime DateTime.Now = "));
             Assert.Contains(comments, c => c.StartsWith("After synchTime RTC.Now = 12/11/2026 12:35:"));
-            string[] rmc = program.Rows().Last(row => row[3] == "RMC message for Time Synch");
+            string[] rmc = rows.Last(row => row[3] == "RMC message for Time Synch");
             Assert.Equal("4807.038,N", Column(rmc, Logger.ColumnNums.lat));
             Assert.Equal("01131.000,E", Column(rmc, Logger.ColumnNums.lon));
         }
