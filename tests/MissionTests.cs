@@ -53,6 +53,9 @@ namespace miniCPF.Tests
             }, 30), program.Log());
             Assert.Equal(expected, States(rows));
             Assert.Equal(expected.Skip(1), States(rows.Where(r => r[3] == "NC")));
+            // SurfaceOps lasts its timeout after the synch timeout too
+            TimeSpan surfaceOps = TimeSpan.Parse(rows.First(r => r[2].StartsWith("StartAutoBallast"))[1]) - TimeSpan.Parse(rows.First(r => r[2].StartsWith("SurfaceOps"))[1]);
+            Assert.InRange(surfaceOps.TotalSeconds, 9, 12);
         }
 
         [Fact]

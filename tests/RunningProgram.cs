@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -42,6 +41,8 @@ namespace miniCPF.Tests
             }
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(output);
+            // No GPS time arrives before the synch timeout: the time is synched in SurfaceOps
+            configFile.synchTimeTimeout = 3000;
             new Thread(Program.Main) { IsBackground = true }.Start();
         }
 
@@ -91,14 +92,16 @@ namespace miniCPF.Tests
             }
         }
 
-        // Feeds the GPS, once its port is open, a GGA sentence, then the RMC sentence that synchs the time
+        // Feeds the GPS in SurfaceOps a GGA sentence and an RMC sentence without a fix, then the RMC
+        // sentence that synchs the time
         public void SynchTime()
         {
             lock (this)
             {
                 if (synched) return;
-                Assert.True(Until(() => Printed.Contains("\tWaitingForTimeSynch "), 10), Printed);
+                Assert.True(Until(() => Printed.Contains("\tSurfaceOps "), 15), Printed);
                 Send("COM3", "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47\r\n");
+                Send("COM3", "$GPRMC,,V,,,,,,,,,,N*53\r\n");
                 Thread.Sleep(1000);
                 SynchedBeforeRmc = Program.timeSynched;
                 Send("COM3", "$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,111226,003.1,W*6A\r\n");
@@ -110,7 +113,7 @@ namespace miniCPF.Tests
         // Runs the action while the mission loop waits on its queue lock, so that no buffer is shared
         public void Quiet(Action action)
         {
-            lock (typeof(Program).GetField("programLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+            lock (Program.programLock)
             {
                 Thread.Sleep(50);
                 action();

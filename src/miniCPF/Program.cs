@@ -74,7 +74,7 @@ namespace miniCPF
         public static CPFStates CPFState;
 
         // Lock to keep the message queue safe
-        private static object programLock = new object();
+        public static object programLock = new object();
         #endregion
 
 
@@ -138,6 +138,7 @@ namespace miniCPF
                             stateTimedout = false;
                             lock (programLock)
                             { MessageQueue.Enqueue(Logger.getNewLogArrayHeader(noCommentBytes)); }
+                            CPFStateTimer.Change(configFile.surfaceOpsTimeout, 1000);
                             CPFState = CPFStates.SurfaceOps;
                         }
                         break;
@@ -275,7 +276,7 @@ namespace miniCPF
                 if (dequeueMessage[0] == 0x53 && dequeueMessage[1] == 0x42 && dequeueMessage[2] == 0x45 && dequeueMessage[3] == 0x34 && dequeueMessage[4] == 0x31)
                 {
                     Array.Clear(loggerMessage, 0, loggerMessage.Length);
-                    Array.Copy(SBE41.parse(dequeueMessage), loggerMessage, 256);
+                    lock (programLock) { Array.Copy(SBE41.parse(dequeueMessage), loggerMessage, 256); }
                 }
                 else
                 {

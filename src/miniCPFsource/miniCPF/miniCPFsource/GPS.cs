@@ -17,7 +17,7 @@ namespace miniCPF
         static int portBytesToRead = 0;
         static SerialPort GPSPort = new SerialPort("COM3",
                                                         9600, Parity.None);
-        static object uBloxLock = new object();
+        static object uBloxLock = Program.programLock;
 
         static byte[] latByteArray = new byte[16];
         static int latCopyStartIndex;
@@ -142,6 +142,11 @@ namespace miniCPF
                                 (RMCByteArray[i + 4] - 48);
                         second = (RMCByteArray[i + 5] - 48) * 10 +
                                 (RMCByteArray[i + 6] - 48);
+                    }
+                    if (tokenCounter == 2 && RMCByteArray[i + 1] != (byte)'A')
+                    {
+                        // No fix: the time and date fields are empty
+                        return;
                     }
                     if (tokenCounter == 3)
                     {

@@ -49,7 +49,7 @@ namespace miniCPF
         static int timerState = 0;
         static StringBuilder sb = new StringBuilder(256);
         static int messageNum = 0;
-        static object SBE41Lock = new object();
+        static object SBE41Lock = Program.programLock;
 
         static void SBE41TimerCallback(Object state)
         {

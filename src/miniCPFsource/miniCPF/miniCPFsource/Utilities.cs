@@ -8,7 +8,7 @@ namespace miniCPF
 {
     class CPFUtilities
     {
-        static object utilLock = new object();
+        static object utilLock = Program.programLock;
 
         static DateTime synchDateTime;
 
