@@ -103,6 +103,8 @@ namespace miniCPF.Tests
 
             Assert.False(ParseADuC("$ -2.5 27.90\r\n"));
             Assert.Equal(-2.5, BellowsPosition(), 6);
+            Assert.True(ParseADuC("$ 125 29.50\r\n"));
+            Assert.Equal(125, BellowsPosition(), 6);
             Assert.True(ParseADuC("$ 0.5 28.0 1.0 2.0 3.0 4.0 5.0 6.0 7.0 8.0 9.0 10.0 11.0 12.0 13.0\r\n"));
             Assert.Equal(0.5, BellowsPosition(), 6);
         }
@@ -111,8 +113,8 @@ namespace miniCPF.Tests
         public void ElmoInitStopsTheMotorAndSendJVRunsIt()
         {
             Assert.Equal("ST;", program.InitElmo());
-            Elmo.sendJV(-1234.5);
-            Assert.Equal("MO=1;JV=-1234.5;BG;", program.Receive("COM2", "BG;"));
+            Elmo.sendJV(-1234.7);
+            Assert.Equal("MO=1;JV=-1235;BG;", program.Receive("COM2", "BG;"));
         }
 
         private double PIDJogVelocity(string sbe41Line)
@@ -120,7 +122,7 @@ namespace miniCPF.Tests
             program.Quiet(() => Sbe41Pressure(sbe41Line));
             BuoyancyControl.PIDPlatformVelocity(0.1);
             string sent = program.Receive("COM2", "BG;");
-            Match jogVelocity = Regex.Match(sent, "^MO=1;JV=(.+);BG;$");
+            Match jogVelocity = Regex.Match(sent, "^MO=1;JV=(-?\\d+);BG;$");
             Assert.True(jogVelocity.Success, sent);
             return double.Parse(jogVelocity.Groups[1].Value);
         }
@@ -130,8 +132,8 @@ namespace miniCPF.Tests
         {
             program.InitElmo();
             // 0.05 dbar in the 0.5 s step from 0: the set point, then no change, then a fast descent
-            Assert.Equal(30769.2, PIDJogVelocity("SBE41 0.05\r"), 1);
-            Assert.Equal(31953.0, PIDJogVelocity("SBE41 0.05\r"), 1);
+            Assert.Equal(30769, PIDJogVelocity("SBE41 0.05\r"));
+            Assert.Equal(31953, PIDJogVelocity("SBE41 0.05\r"));
             Assert.Equal(-100000, PIDJogVelocity("SBE41 100.0\r"));
         }
     }

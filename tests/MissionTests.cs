@@ -65,6 +65,16 @@ namespace miniCPF.Tests
             {
                 Logger.write(Logger.ColumnNums.comment, "Logger test", Logger.ColumnNums.pressure, 1234.5);
                 Assert.Matches(@"\n\w{3} \d\d, \d{4}\t\d\d:\d\d:\d\d\.\d{3}\t\w+ *\tLogger test\t1234\.500000\t{15}\n$", program.Log());
+                // A row longer than 256 bytes, with text that is more bytes than characters
+                object[] values = new object[32];
+                for (int i = 0; i < 16; i++)
+                {
+                    values[2 * i] = (Logger.ColumnNums)i;
+                    values[2 * i + 1] = -100000.0;
+                }
+                values[1] = "Température";
+                Logger.write(values);
+                Assert.EndsWith("\tTempérature" + string.Concat(Enumerable.Repeat("\t-100000.000000", 15)) + "\t\n", program.Log());
             });
         }
 

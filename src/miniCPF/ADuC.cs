@@ -117,6 +117,7 @@ namespace miniCPF
             parserJ = -1;
             fieldNum = 0;
             fieldSign = 1;
+            decimalPtIndex = -1;
             for (parserI = 0; parserI < inArray.Length; parserI++)
                 {
                     if (parserJ < 0)

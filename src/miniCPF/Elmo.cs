@@ -44,7 +44,7 @@ namespace miniCPF
         {
             ElmoPort.Write(ElmoMotorOn, 0, ElmoMotorOn.Length);
             ElmoPort.Write(ElmoJogVelocity, 0, ElmoJogVelocity.Length);
-            TXBytes = Encoding.UTF8.GetBytes(jogVelocityCPS.ToString());
+            TXBytes = Encoding.UTF8.GetBytes(((int)Math.Round(jogVelocityCPS)).ToString());
             TXBytesLength = TXBytes.Length;
             ElmoPort.Write(TXBytes, 0, TXBytesLength);
             ElmoPort.Write(semicolon, 0, semicolon.Length);

@@ -35,6 +35,7 @@ namespace miniCPF
 
         // Used to write a StringBuilder to FileStream
         private static byte[] writeArray = new byte[256];
+        private static byte[] writeBytes;
         #endregion
 
         // enumerator to make writing/reading easier. Interface doesn't change if the queue header changes
@@ -134,8 +135,10 @@ namespace miniCPF
             }
 
             // By here the message is built
+            writeBytes = Encoding.UTF8.GetBytes(writeSB.ToString());
+            if (writeBytes.Length > writeArray.Length) writeArray = new byte[writeBytes.Length];
             Array.Clear(writeArray, 0, writeArray.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(writeSB.ToString()), writeArray, writeSB.Length);
+            Array.Copy(writeBytes, writeArray, writeBytes.Length);
             if (Array.IndexOf(writeArray, (byte)0x00) > 0)
                 logFile.Write(writeArray, 0, Array.IndexOf(writeArray, (byte)0x00));
             else
