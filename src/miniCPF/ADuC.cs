@@ -177,7 +177,7 @@ namespace miniCPF
             bellowsPosition = aducVolts[0];
 
 
-            if (aducVolts[1] < 28) return false;
+            if (aducVolts[1] < configFile.batteryBusThreshold) return false;
             return true;
 
         }

@@ -19,15 +19,15 @@ namespace miniCPF
             public static double uCPS = 0;
 
             // constants
-            public const double K = 200.0;
-            public const double Ti = 50000.0;
-            public const double Td = 1.0;
-            public const double Tf = 2.0;
-            public const double Tt = 100.0;
-            public const double B = 1.0;
-            public const double uLow = -50.0;
-            public const double uHigh = 50.0;
-            public const double h = 0.5;
+            public const double K = configFile.KVel;
+            public const double Ti = configFile.TiVel;
+            public const double Td = configFile.TdVel;
+            public const double Tf = configFile.TfVel;
+            public const double Tt = configFile.TtVel;
+            public const double B = configFile.BVel;
+            public const double uLow = configFile.uLowVel;
+            public const double uHigh = configFile.uHighVel;
+            public const double h = configFile.hVel;
             public const double den = 6.5;
             public const double p1 = 0.6153846153846154;
             public const double p2 = h / den;
@@ -44,7 +44,7 @@ namespace miniCPF
             DateTime nowTime = DateTime.Now;
             pressureDBar = SBE41.pressure;
             //units of dPressure/dHeight = 10 dBar / 9.8 m
-            instVelocity = (pressureDBar - lastPressure) / .5;
+            instVelocity = (pressureDBar - lastPressure) / Vel.h;
             lastPressure = pressureDBar;
             // vel rate of data collection 0.5
             Vel.y2 = Vel.p1 * Vel.y2 + Vel.p2 * (instVelocity - Vel.y1);
@@ -68,7 +68,7 @@ namespace miniCPF
                 }
             }
             Vel.I = Vel.I + Vel.p3 * (velocitySetPoint - Vel.y1) + Vel.p5 * (Vel.u - Vel.v);
-            Vel.uCPS = Vel.u * 2000;
+            Vel.uCPS = Vel.u * configFile.COUNTSperREV;
             Elmo.sendJV(Vel.uCPS);
 
         }

@@ -114,7 +114,7 @@ namespace miniCPF
                     }
                 } else {
                     portInByteArray[portInByteArrayIndex] = portReadBytes[i];
-                    if (portInByteArray[portInByteArrayIndex] == 13)
+                    if (portInByteArray[portInByteArrayIndex] == CR)
                     {
                         // Form message from Pressure reports
                         messageNum++;
