@@ -39,9 +39,7 @@ namespace miniCPF
 
         public static void PIDPlatformVelocity(double velocitySetPoint)
         {   
-            // Obtain time
             double instVelocity = 0;
-            DateTime nowTime = DateTime.Now;
             pressureDBar = SBE41.pressure;
             //units of dPressure/dHeight = 10 dBar / 9.8 m
             instVelocity = (pressureDBar - lastPressure) / Vel.h;

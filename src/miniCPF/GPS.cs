@@ -85,7 +85,7 @@ namespace miniCPF
                         portInByteArrayIndex++;
                     }
                 } else {
-                    if (portInByteArray[portInByteArrayIndex] == (byte)10)
+                    if (portInByteArray[portInByteArrayIndex] == 10)
                     {
                         // Form message from GPS NMEA sentences
                        parseNMEA(portInByteArray);
@@ -221,7 +221,7 @@ namespace miniCPF
                     sb.Clear();
                     sb.Append(Encoding.UTF8.GetChars(RMCMessage));
                     Debug.Print(sb.ToString());
-                    index = index = Array.IndexOf(lonByteArray, (byte)0);
+                    index = Array.IndexOf(lonByteArray, (byte)0);
                 }
                 tokenCounter++;
             }

@@ -14,7 +14,7 @@ namespace miniCPF
 
         // For mounting sd volumes
         static PersistentStorage sdCard = new PersistentStorage("SD");
-        static Microsoft.SPOT.IO.VolumeInfo sdVol;
+        static VolumeInfo sdVol;
 
         // For logging to the sd card
         static FileStream logFile;

@@ -37,7 +37,7 @@ namespace miniCPF
 
         static byte[] portReadBytes = new byte[1024];
         static byte[] portInByteArray = new byte[240];
-        static byte[] space = new byte[] { (byte)0x20 };
+        static byte[] space = new byte[] { 0x20 };
         static int portInByteArrayIndex = -1;
         static int portBytesToRead;
 
@@ -149,7 +149,7 @@ namespace miniCPF
         static int lastByte = 0;
         static int fieldSign = 1;
         static byte token = (byte)' ';
-        static byte CR = (byte)13;
+        static byte CR = 13;
         static byte comma = (byte)',';
         static byte negativeSign = (byte)'-';
         static byte decimalPt = (byte)'.';
@@ -188,7 +188,7 @@ namespace miniCPF
                         }
                         for (parserJ = 0; parserJ < lastByte; parserJ++)
                         {
-                            accum += ((int)parserField[parserJ] - 48) * Math.Pow(10.0, decimalPtIndex - parserJ);
+                            accum += (parserField[parserJ] - 48) * Math.Pow(10.0, decimalPtIndex - parserJ);
                         }
                         accum = fieldSign * accum;
 

@@ -16,7 +16,7 @@ namespace miniCPF
                                             int hour, int minute, int second)
 
         {
-            synchDateTime = new System.DateTime(year, month, day, hour, minute, second);
+            synchDateTime = new DateTime(year, month, day, hour, minute, second);
 
             lock (utilLock)
             {
